@@ -177,6 +177,7 @@ namespace CreateVPNDialog
                 if (currentEntry.Name == VPNNameInput.Text)
                 {
                     MessageBox.Show("En VPN-tilkobling med dette navnet eksisterer allerede.", "Feil", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    phoneBook.Dispose();
                     return;
                 }
             }
@@ -232,6 +233,9 @@ namespace CreateVPNDialog
                 entry.UpdateCredentials(RasPreSharedKey.Client, VPNIPsecPSKInput.Password);
             }
 
+            // Save the options and DNS suffix set after the entry was added
+            entry.Update();
+
             // Ask user whether or not they would like to connect to the VPN now.
             if(MessageBox.Show("Opprettet VPN-tilkobling, koble til nå?", "Tilkobling opprettet", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
@@ -250,6 +254,8 @@ namespace CreateVPNDialog
                 {
                     MessageBox.Show(ex.Message + " (" + ex.ErrorCode + ")", "Feil", MessageBoxButton.OK, MessageBoxImage.Hand);
                     phoneBook.Entries.Remove(entry);
+                    dialer.Dispose();
+                    phoneBook.Dispose();
                     return;
                 }
             }

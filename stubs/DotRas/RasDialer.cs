@@ -30,7 +30,7 @@ namespace DotRas
         }
     }
 
-    public class RasDialer
+    public class RasDialer : IDisposable
     {
         public bool AllowUseStoredCredentials { get; set; }
         public string PhoneBookPath { get; set; }
@@ -48,6 +48,11 @@ namespace DotRas
             }
 
             // The entry is there: the stand-in takes it as a dial that connected
+        }
+
+        public void Dispose()
+        {
+            // No connection or handle is held by the stand-in
         }
     }
 }

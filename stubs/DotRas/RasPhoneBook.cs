@@ -11,7 +11,7 @@ namespace DotRas
         User
     }
 
-    public class RasPhoneBook
+    public class RasPhoneBook : IDisposable
     {
         public RasEntryCollection Entries { get; private set; }
 
@@ -35,7 +35,7 @@ namespace DotRas
             {
                 if (line.StartsWith("[") && line.TrimEnd().EndsWith("]"))
                 {
-                    entry = new RasEntry { Name = line.Trim().Trim('[', ']') };
+                    entry = new RasEntry { Name = line.Trim().Trim('[', ']'), Owner = Entries };
                     Entries.Items.Add(entry);
                 }
                 else if (entry != null && line.Trim() != "")
@@ -44,6 +44,11 @@ namespace DotRas
                     entry.Body.AppendLine(line);
                 }
             }
+        }
+
+        public void Dispose()
+        {
+            // The file is read and written whole, so nothing is held open
         }
     }
 
@@ -59,6 +64,7 @@ namespace DotRas
 
         public void Add(RasEntry item)
         {
+            item.Owner = this;
             Items.Add(item);
             Save();
         }
@@ -70,7 +76,7 @@ namespace DotRas
             return removed;
         }
 
-        private void Save()
+        internal void Save()
         {
             StringBuilder text = new StringBuilder();
             foreach (RasEntry entry in Items)
